@@ -100,7 +100,7 @@ public class CdslTests
         {
             string html = Request("M1", Gateway.NewReqId(), TwoScrips);
 
-            int days = DateTime.Today.DayOfWeek == DayOfWeek.Thursday || DateTime.Today.DayOfWeek == DayOfWeek.Friday ? 4 : 2;
+            int days = Gateway.FallbackDays();
             JObject request = TransDtls(html, BrokerKeyOfM1);
             Assert.Equal(DateTime.Today.AddDays(days).ToString("ddMMyyyy"), (string)request["ExecDate"]);
             Assert.Equal(days.ToString(), (string)request["NumOfDays"]);

@@ -104,6 +104,12 @@ static class Gateway
         return Rows("SELECT * FROM tblSettlementCalendar WHERE dtTradingDate = CURDATE() AND sSettlementCycle = @p0 AND cAMO = @p1", cycle, amo).Rows[0];
     }
 
+    /// <summary>The page's days past today when the calendar has no row, for T2 without AMO.</summary>
+    public static int FallbackDays()
+    {
+        return DateTime.Today.DayOfWeek == DayOfWeek.Thursday || DateTime.Today.DayOfWeek == DayOfWeek.Friday ? 4 : 2;
+    }
+
     static string LogFile
     {
         get { return Path.Combine(Site, Setting("LOG_FILE")); }

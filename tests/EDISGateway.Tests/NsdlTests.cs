@@ -49,7 +49,7 @@ public class NsdlTests
         Assert.Equal(orderReqDtls, row["sOrderDtls"]);
 
         string signature = Gateway.Field(form, "digitalSignature");
-        int days = DateTime.Today.DayOfWeek == DayOfWeek.Thursday || DateTime.Today.DayOfWeek == DayOfWeek.Friday ? 4 : 2;
+        int days = Gateway.FallbackDays();
         string signed = Gateway.Setting("EDIS_NSDL_SERVICE_URL") + "?transactionType=DIS&requestor=Sample Broker&requestorId=IN300200&requestReference=&sessionId=S1&channel=WEB&Channel=WEB&"
             + "dpId=IN300200&clientId=12345678ISIN=INE002A01018&blkQuantity=5&ValidityDate=" + DateTime.Today.AddDays(days).ToString("dd-MM-yyyy") + "&product=1&"
             + "cmbpId=IN567890&stockBrkrMarginAcc=IN30020012345678&stockBrkrClntCollAcc=IN30020012345678&clientUCC=C001&tmId=TM0001&idtcmbpId=&"
