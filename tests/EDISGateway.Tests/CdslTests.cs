@@ -8,7 +8,6 @@ using Xunit;
 public class CdslTests
 {
     const string BrokerKeyOfM1 = "cdsl-broker-m1-key";
-    const string TwoScrips = "[{\"ISIN\":\"INE002A01018\",\"ISINName\":\"RELIANCE\",\"Qty\":\"5\"},{\"ISIN\":\"INE009A01021\",\"ISINName\":\"M&M LTD\",\"Qty\":\"7\"}]";
 
     static string Request(string managerIP, string reqId, string scrips, params string[] more)
     {
@@ -31,7 +30,7 @@ public class CdslTests
     {
         long logLength = Gateway.LogLength();
         string reqId = Gateway.NewReqId();
-        string html = Request("M1", reqId, TwoScrips);
+        string html = Request("M1", reqId, Gateway.TwoScrips);
 
         Assert.Equal(Gateway.Setting("EDIS_CDSL_SERVICE_URL"), Gateway.Action(Gateway.Form(html, "form1")));
         Assert.Equal("010900", Gateway.Field(html, "DPId"));
@@ -69,7 +68,7 @@ public class CdslTests
     [Fact]
     public void ManagerWithoutARow_FallsBackOnTheDefaultRow_AndTheConfiguredKey()
     {
-        string html = Request("M2", Gateway.NewReqId(), TwoScrips);
+        string html = Request("M2", Gateway.NewReqId(), Gateway.TwoScrips);
 
         JObject request = TransDtls(html, Gateway.Setting("EDIS_CDSL_ENCRDECR_KEY"));
         Assert.Equal("1201090000000001", (string)request["CMID"]);
@@ -84,7 +83,7 @@ public class CdslTests
     public void SettlementDate_IsTheCalendarRowOfTheCycleAndAmo(string cycle, string amo)
     {
         string reqId = Gateway.NewReqId();
-        string html = Request("M1", reqId, TwoScrips, "SettlmtCycle", cycle, "amo", amo);
+        string html = Request("M1", reqId, Gateway.TwoScrips, "SettlmtCycle", cycle, "amo", amo);
 
         DataRow calendar = Gateway.Calendar(cycle, amo);
         Assert.Equal(Date(calendar["dtSettlementDate"]), (string)TransDtls(html, BrokerKeyOfM1)["ExecDate"]);
@@ -98,7 +97,7 @@ public class CdslTests
         Gateway.Rows("DELETE FROM tblSettlementCalendar WHERE dtTradingDate = CURDATE() AND sSettlementCycle = 'T2' AND cAMO = 'N'");
         try
         {
-            string html = Request("M1", Gateway.NewReqId(), TwoScrips);
+            string html = Request("M1", Gateway.NewReqId(), Gateway.TwoScrips);
 
             int days = Gateway.FallbackDays();
             JObject request = TransDtls(html, BrokerKeyOfM1);

@@ -17,6 +17,7 @@ using MySqlConnector;
 static class Gateway
 {
     public const string Url = "http://127.0.0.1:8080/edisgatewayrequest.aspx";
+    public const string TwoScrips = "[{\"ISIN\":\"INE002A01018\",\"ISINName\":\"RELIANCE\",\"Qty\":\"5\"},{\"ISIN\":\"INE009A01021\",\"ISINName\":\"M&M LTD\",\"Qty\":\"7\"}]";
     public static readonly string Site = FindSite();
     static readonly XDocument Config = XDocument.Load(Path.Combine(Site, "web.config"));
     static readonly HttpClient Client = new HttpClient();

@@ -7,7 +7,6 @@ using Xunit;
 
 public class NsdlTests
 {
-    const string TwoScrips = "[{\"ISIN\":\"INE002A01018\",\"ISINName\":\"RELIANCE\",\"Qty\":\"5\"},{\"ISIN\":\"INE009A01021\",\"ISINName\":\"M&M LTD\",\"Qty\":\"7\"}]";
     static readonly string[] OneIsin = { "isin", "INE002A01018", "isinName", "RELIANCE", "quantity", "5", "product", "1", "instrument", "EQ" };
 
     static string Request(string managerIP, string exchange, string reqId, params string[] more)
@@ -62,7 +61,7 @@ public class NsdlTests
     public void SeveralIsins_AreRecorded_AndTheViewPostsTheSignedRequest()
     {
         string reqId = Gateway.NewReqId();
-        string html = Request("M2", "NSE", reqId, "ScripDetails", TwoScrips);
+        string html = Request("M2", "NSE", reqId, "ScripDetails", Gateway.TwoScrips);
 
         Assert.Null(Gateway.Field(Gateway.Form(html, "form1"), "transactionType"));
         string form = Gateway.Form(html, "formNSDLMultiISIN");
