@@ -509,21 +509,6 @@ public partial class EDISGatewayRequest : FT.BasePageUI
 
                         strTransactiontype = "DIS";
 
-                        sb.Append(strPath + "?");
-                        sb.Append("transactionType=" + strTransactiontype + "&requestor=" + strRequestor + "&requestorId=" + strRequestorID + "&");
-                        sb.Append("requestReference=" + strReqRef + "&sessionId=" + strSessionID + "&");
-                        sb.Append("channel=" + strChannel + "&Channel=" + strChannel + "&");
-                        sb.Append("dpId=" + strDPId + "&" + "clientId=" + strClientId + "ISIN=" + strISIN + "&");
-                        sb.Append("blkQuantity=" + strQuantity + "&" + "ValidityDate=" + strCDSL_ValidityDate + "&product=" + strProduct + "&");
-                        sb.Append("cmbpId=" + strBrokerEncryKey + "&" + "stockBrkrMarginAcc=" + strDPId + strClientId + "&" + "stockBrkrClntCollAcc=" + strDPId + strClientId + "&");
-                        sb.Append("clientUCC=" + strUserId.Trim() + "&" + "tmId=" + strTMId + "&" + "idtcmbpId=" + string.Empty + "&");
-                        sb.Append("requestTime=" + strRequestTime + "&" + "successUrl=" + strSuccessUrl + "&" + "failUrl=" + strFailUrl);
-
-
-                        string url = sb.ToString();
-
-                        strDigSign = GenericMethods.DigitalSign(ConfigManager.SSL_CERT_NAME, ConfigManager.SSL_CERT_PWD, url);
-
                         //NSDL Request
                         DataSet dsReq = null;
                         Microsoft.Practices.EnterpriseLibrary.Data.Database _database = Microsoft.Practices.EnterpriseLibrary.Data.DatabaseFactory.CreateDatabase(FT.GenericBL.GenericConfigManager.WEBADMIN_CONN_STRING, true);
@@ -537,6 +522,21 @@ public partial class EDISGatewayRequest : FT.BasePageUI
                         {
                             strReqRef = Convert.ToString(dsReq.Tables[1].Rows[0]["BrkrOrdrno"]);
                         }
+
+                        sb.Append(strPath + "?");
+                        sb.Append("transactionType=" + strTransactiontype + "&requestor=" + strRequestor + "&requestorId=" + strRequestorID + "&");
+                        sb.Append("requestReference=" + strReqRef + "&sessionId=" + strSessionID + "&");
+                        sb.Append("channel=" + strChannel + "&Channel=" + strChannel + "&");
+                        sb.Append("dpId=" + strDPId + "&" + "clientId=" + strClientId + "&" + "ISIN=" + strISIN + "&");
+                        sb.Append("blkQuantity=" + strQuantity + "&" + "ValidityDate=" + strCDSL_ValidityDate + "&product=" + strProduct + "&");
+                        sb.Append("cmbpId=" + strBrokerEncryKey + "&" + "stockBrkrMarginAcc=" + strDPId + strClientId + "&" + "stockBrkrClntCollAcc=" + strDPId + strClientId + "&");
+                        sb.Append("clientUCC=" + strUserId.Trim() + "&" + "tmId=" + strTMId + "&" + "idtcmbpId=" + string.Empty + "&");
+                        sb.Append("requestTime=" + strRequestTime + "&" + "successUrl=" + strSuccessUrl + "&" + "failUrl=" + strFailUrl);
+
+
+                        string url = sb.ToString();
+
+                        strDigSign = GenericMethods.DigitalSign(ConfigManager.SSL_CERT_NAME, ConfigManager.SSL_CERT_PWD, url);
                     }
                 }
 
@@ -799,9 +799,12 @@ public partial class EDISGatewayRequest : FT.BasePageUI
             objEDISAPIResposne.reqId = strReqId;
             objEDISAPIResposne.userId = strUserId;
             objEDISAPIResposne.groupId = strGroupId;
-            if (!dceDISAPIResponse.ContainsKey(strReqRefId))
+            lock (dceDISAPIResponse)
             {
-                dceDISAPIResponse.Add(strReqRefId, objEDISAPIResposne);
+                if (!dceDISAPIResponse.ContainsKey(strReqRefId))
+                {
+                    dceDISAPIResponse.Add(strReqRefId, objEDISAPIResposne);
+                }
             }
         }
         catch (Exception ex)

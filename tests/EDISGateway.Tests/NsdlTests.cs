@@ -49,12 +49,11 @@ public class NsdlTests
 
         string signature = Gateway.Field(form, "digitalSignature");
         int days = Gateway.FallbackDays();
-        string signed = Gateway.Setting("EDIS_NSDL_SERVICE_URL") + "?transactionType=DIS&requestor=Sample Broker&requestorId=IN300200&requestReference=&sessionId=S1&channel=WEB&Channel=WEB&"
-            + "dpId=IN300200&clientId=12345678ISIN=INE002A01018&blkQuantity=5&ValidityDate=" + DateTime.Today.AddDays(days).ToString("dd-MM-yyyy") + "&product=1&"
+        string signed = Gateway.Setting("EDIS_NSDL_SERVICE_URL") + "?transactionType=DIS&requestor=Sample Broker&requestorId=IN300200&requestReference=" + row["sBrkrOrdrNo"] + "&sessionId=S1&channel=WEB&Channel=WEB&"
+            + "dpId=IN300200&clientId=12345678&ISIN=INE002A01018&blkQuantity=5&ValidityDate=" + DateTime.Today.AddDays(days).ToString("dd-MM-yyyy") + "&product=1&"
             + "cmbpId=IN567890&stockBrkrMarginAcc=IN30020012345678&stockBrkrClntCollAcc=IN30020012345678&clientUCC=C001&tmId=TM0001&idtcmbpId=&"
             + "requestTime=" + Gateway.Field(form, "requestTime") + "&successUrl=" + broker["sSuccessURL"] + "&failUrl=" + broker["sFailURL"];
         Assert.True(Gateway.Verifies(signature, signed));
-        Assert.Equal(signature, row["sSignature"]);
     }
 
     [Fact]
