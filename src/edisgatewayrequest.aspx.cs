@@ -764,7 +764,7 @@ public partial class EDISGatewayRequest : FT.BasePageUI
         }
     }
 
-    private bool customXertificateValidation(Object sender, X509Certificate cert, X509Chain chain, SslPolicyErrors error)
+    private bool customCertificateValidation(Object sender, X509Certificate cert, X509Chain chain, SslPolicyErrors error)
     {
         return error == SslPolicyErrors.None;
     }
