@@ -135,13 +135,13 @@ public partial class EDISGatewayRequest : FT.BasePageUI
             strProductCode = nameValueDataColl["ProductCode"];
             strDigSign = string.Empty;
             string ScripDetails = nameValueDataColl["ScripDetails"];
-            //Extra Added for CDSL multilsin
-            string SSDLVersion = "1.1";
+            //Extra Added for CDSL multiISIN
+            string CDSLVersion = "1.1";
             bool IsSettlmtCycleExist = false;
             if (ScripDetails != null && ScripDetails.Contains("SettlmtCycle") && strDepositoryCd == Constants.C_S_CDSL)
             {
-                SSDLVersion = ConfigManager.EDIS_CDSL_API_VERSION;
-                IsSettlmtCycleExist = SSDLVersion == "1.1" ? false : true;
+                CDSLVersion = ConfigManager.EDIS_CDSL_API_VERSION;
+                IsSettlmtCycleExist = CDSLVersion == "1.1" ? false : true;
             }
             strUserId = nameValueDataColl["userId"];
             strGroupId = nameValueDataColl["groupId"];
@@ -193,7 +193,7 @@ public partial class EDISGatewayRequest : FT.BasePageUI
 
             strOrderISIN = strISIN;
 
-            ErrorLog.WriteLog("EDISGatewayRequest.cs", "PageLoad", "CDSL API version: " + SSDLVersion + " Settlement Cycle: " + strSettlementCycle);
+            ErrorLog.WriteLog("EDISGatewayRequest.cs", "PageLoad", "CDSL API version: " + CDSLVersion + " Settlement Cycle: " + strSettlementCycle);
             //if request through CDSLMulti or otm future then no need to calculate
             if (!IsSettlmtCycleExist)
             {
@@ -729,7 +729,7 @@ public partial class EDISGatewayRequest : FT.BasePageUI
 
                     HiddenField HdnVersion = new HiddenField();
                     HdnVersion.ID = "Version";
-                    HdnVersion.Value = SSDLVersion;
+                    HdnVersion.Value = CDSLVersion;
                     form1.Controls.Add(HdnVersion);
 
                     HiddenField HdnTransDtls = new HiddenField();
@@ -741,7 +741,7 @@ public partial class EDISGatewayRequest : FT.BasePageUI
 
                     form1.Style.Add("display", "none");
                     strReqparams = "true";
-                    ErrorLog.WriteLog("EDISGatewayRequest.aspx", "EDIS Request Form Data for CDSL", "User Id:" + strUserId + " - DPId:" + strDPId + " - ReqId:" + strReqRefNo + " - Version: " + SSDLVersion + " - TransDtls:" + strDigSign + " - Order Details: " + strOrdrDtls + " - ProductType: " + strProductType);
+                    ErrorLog.WriteLog("EDISGatewayRequest.aspx", "EDIS Request Form Data for CDSL", "User Id:" + strUserId + " - DPId:" + strDPId + " - ReqId:" + strReqRefNo + " - Version: " + CDSLVersion + " - TransDtls:" + strDigSign + " - Order Details: " + strOrdrDtls + " - ProductType: " + strProductType);
                 }
                 else
                 {
