@@ -419,7 +419,7 @@ public partial class EDISGatewayRequest : FT.BasePageUI
                         EDISMULTINSDLRequest orderDetails = new EDISMULTINSDLRequest();
 
                         var obj = JArray.Parse(ScripDetails);
-                        string strScripDetailsXML = (FT.GenericBL.GenericMethods.CreateScripXMDetailsXML(obj));
+                        string strScripDetailsXML = (FT.GenericBL.GenericMethods.CreateScripDetailsXML(obj));
 
                         DataSet dsReq = null;
                         Microsoft.Practices.EnterpriseLibrary.Data.Database _database = Microsoft.Practices.EnterpriseLibrary.Data.DatabaseFactory.CreateDatabase(FT.GenericBL.GenericConfigManager.WEBADMIN_CONN_STRING, true);
@@ -660,11 +660,11 @@ public partial class EDISGatewayRequest : FT.BasePageUI
                             ErrorLog.WriteLog("EDISGatewayResponse.aspx", "CDSL scripwise.SettlmtDate: ", obj[i]["ISIN"] + "," + obj[i]["SettlmtDate"].ToString());
                         }
                     }
-                    string strScripDetailsXM = (FT.GenericBL.GenericMethods.CreateScripXMDetailsXML(obj));
+                    string strScripDetailsXML = (FT.GenericBL.GenericMethods.CreateScripDetailsXML(obj));
                     DataSet dsReq = null;
                     Microsoft.Practices.EnterpriseLibrary.Data.Database _database = Microsoft.Practices.EnterpriseLibrary.Data.DatabaseFactory.CreateDatabase(FT.GenericBL.GenericConfigManager.WEBADMIN_CONN_STRING, true);
                     dsReq = _database.ExecuteDataSet("stp_WAInsertAndUpdateEDISReq", strDepositoryCd, strDPId, strClientId.Substring(8), strISIN, "DIS", "New", strRequestor, strRequestorID, strManagerDPId, Convert.ToInt32(strQuantity),
-                                                            strChannel, strRequestTime, strOrdrDtls, strDigSign, "InProgress", strProductCode, strUserCode, strScripDetailsXM, clientIPAddress,
+                                                            strChannel, strRequestTime, strOrdrDtls, strDigSign, "InProgress", strProductCode, strUserCode, strScripDetailsXML, clientIPAddress,
                                                             strUserId, strGroupId, strISIN_Name, strExchangeCode, EDISValidityDate, strProductType, strReqId, strAMO, tradeDate, strSettlementNo, strSettlementCycle);
 
                     ErrorLog.WriteLog("EDISGatewayResponse.aspx", "CDSL : ", "Edis Rquest Inserted successfully" + strReqId + "," + strUserId);

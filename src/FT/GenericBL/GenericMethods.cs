@@ -33,7 +33,7 @@ namespace FT.GenericBL
         /// <summary>
         /// The scrips as XML: a Scrip element each, their JSON fields as child elements (CDATA, which the procedure reads as it is).
         /// </summary>
-        public static string CreateScripXMDetailsXML(JArray arrScrips)
+        public static string CreateScripDetailsXML(JArray arrScrips)
         {
             return new XElement("ScripDetails", arrScrips.Children<JObject>().Select(objScrip =>
                 new XElement("Scrip", objScrip.Properties().Select(objField => new XElement(objField.Name, new XCData((string)objField.Value)))))).ToString(SaveOptions.DisableFormatting);
