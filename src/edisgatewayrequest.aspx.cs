@@ -545,65 +545,65 @@ public partial class EDISGatewayRequest : FT.BasePageUI
                     ErrorLog.WriteLog("EDISGatewayRequest.aspx", "EDIS Unique Reference Number: " + strReqRef, "DB Reference Number: " + strReqRef + " ProductType: " + strProductType);
                     if (!nsdlMultiISINStatus)
                     {
-                        HiddenField Hdntmp1 = new HiddenField();
-                        Hdntmp1.ID = "transactionType";
-                        Hdntmp1.Value = strTransactiontype;
-                        form1.Controls.Add(Hdntmp1);
+                        HiddenField HdnTransactionType = new HiddenField();
+                        HdnTransactionType.ID = "transactionType";
+                        HdnTransactionType.Value = strTransactiontype;
+                        form1.Controls.Add(HdnTransactionType);
 
-                        HiddenField Hdntmp2 = new HiddenField();
-                        Hdntmp2.ID = "requestor";
-                        Hdntmp2.Value = strRequestor;
-                        form1.Controls.Add(Hdntmp2);
+                        HiddenField HdnRequestor = new HiddenField();
+                        HdnRequestor.ID = "requestor";
+                        HdnRequestor.Value = strRequestor;
+                        form1.Controls.Add(HdnRequestor);
 
-                        HiddenField Hdntmp4 = new HiddenField();
-                        Hdntmp4.ID = "requestorId";
-                        Hdntmp4.Value = strRequestorID;
-                        form1.Controls.Add(Hdntmp4);
+                        HiddenField HdnRequestorId = new HiddenField();
+                        HdnRequestorId.ID = "requestorId";
+                        HdnRequestorId.Value = strRequestorID;
+                        form1.Controls.Add(HdnRequestorId);
 
-                        HiddenField Hdntmp5 = new HiddenField();
-                        Hdntmp5.ID = "requestReference";
-                        Hdntmp5.Value = strReqRef;
-                        form1.Controls.Add(Hdntmp5);
+                        HiddenField HdnRequestReference = new HiddenField();
+                        HdnRequestReference.ID = "requestReference";
+                        HdnRequestReference.Value = strReqRef;
+                        form1.Controls.Add(HdnRequestReference);
 
-                        HiddenField Hdntmp6 = new HiddenField();
-                        Hdntmp6.ID = "sessionId";
-                        Hdntmp6.Value = strSessionID;
-                        form1.Controls.Add(Hdntmp6);
+                        HiddenField HdnSessionId = new HiddenField();
+                        HdnSessionId.ID = "sessionId";
+                        HdnSessionId.Value = strSessionID;
+                        form1.Controls.Add(HdnSessionId);
 
-                        HiddenField Hdntmp7 = new HiddenField();
-                        Hdntmp7.ID = "channel";
-                        Hdntmp7.Value = strChannel;
-                        form1.Controls.Add(Hdntmp7);
+                        HiddenField HdnChannel = new HiddenField();
+                        HdnChannel.ID = "channel";
+                        HdnChannel.Value = strChannel;
+                        form1.Controls.Add(HdnChannel);
 
-                        HiddenField Hdntmp8 = new HiddenField();
-                        Hdntmp8.ID = "stockrkrclntcollacc";
-                        Hdntmp8.Value = strDPId + strClientId;
-                        form1.Controls.Add(Hdntmp8);
+                        HiddenField HdnStockBrkrClntCollAcc = new HiddenField();
+                        HdnStockBrkrClntCollAcc.ID = "stockrkrclntcollacc";
+                        HdnStockBrkrClntCollAcc.Value = strDPId + strClientId;
+                        form1.Controls.Add(HdnStockBrkrClntCollAcc);
 
-                        HiddenField Hdntmp9 = new HiddenField();
-                        Hdntmp9.ID = "requestTime";
-                        Hdntmp9.Value = strRequestTime;
-                        form1.Controls.Add(Hdntmp9);
+                        HiddenField HdnRequestTime = new HiddenField();
+                        HdnRequestTime.ID = "requestTime";
+                        HdnRequestTime.Value = strRequestTime;
+                        form1.Controls.Add(HdnRequestTime);
 
-                        HiddenField Hdntmp10 = new HiddenField();
-                        Hdntmp10.ID = "successUrl";
-                        Hdntmp10.Value = strSuccessUrl;
-                        form1.Controls.Add(Hdntmp10);
+                        HiddenField HdnSuccessUrl = new HiddenField();
+                        HdnSuccessUrl.ID = "successUrl";
+                        HdnSuccessUrl.Value = strSuccessUrl;
+                        form1.Controls.Add(HdnSuccessUrl);
 
-                        HiddenField Hdntmp11 = new HiddenField();
-                        Hdntmp11.ID = "failUrl";
-                        Hdntmp11.Value = strFailUrl;
-                        form1.Controls.Add(Hdntmp11);
+                        HiddenField HdnFailUrl = new HiddenField();
+                        HdnFailUrl.ID = "failUrl";
+                        HdnFailUrl.Value = strFailUrl;
+                        form1.Controls.Add(HdnFailUrl);
 
-                        HiddenField Hdntmp12 = new HiddenField();
-                        Hdntmp12.ID = "digitalSignature";
-                        Hdntmp12.Value = strDigSign;
-                        form1.Controls.Add(Hdntmp12);
+                        HiddenField HdnDigitalSignature = new HiddenField();
+                        HdnDigitalSignature.ID = "digitalSignature";
+                        HdnDigitalSignature.Value = strDigSign;
+                        form1.Controls.Add(HdnDigitalSignature);
 
-                        HiddenField Hdntmp13 = new HiddenField();
-                        Hdntmp13.ID = "orderReqDtls";
-                        Hdntmp13.Value = strOrdrDtls;
-                        form1.Controls.Add(Hdntmp13);
+                        HiddenField HdnOrderReqDtls = new HiddenField();
+                        HdnOrderReqDtls.ID = "orderReqDtls";
+                        HdnOrderReqDtls.Value = strOrdrDtls;
+                        form1.Controls.Add(HdnOrderReqDtls);
 
                         form1.Action = strPath;
 
