@@ -19,7 +19,7 @@ public partial class EDISGatewayRequest : FT.BasePageUI
     public string strReqparams = string.Empty;
     public string strPath = string.Empty;
     public string strMessage = string.Empty;
-    Dictionary<string, EDISAPIResposne> dceDISAPIResponse = (System.Collections.Generic.Dictionary<string, EDISAPIResposne>)HttpContext.Current.Cache["EDISAPIResp"];
+    Dictionary<string, EDISAPIResposne> dceDISAPIResponse = (Dictionary<string, EDISAPIResposne>)HttpContext.Current.Cache["EDISAPIResp"];
     public string strNSDLMultiISIN = string.Empty;
     public string strUserId = string.Empty, strGroupId = string.Empty, strReqId = string.Empty;
     public string strTransactiontype = string.Empty;
@@ -399,9 +399,9 @@ public partial class EDISGatewayRequest : FT.BasePageUI
                 {
                     string MultiISINPath = ConfigManager.EDIS_NSDL_MULTI_ISIN_SERVICE_URL;
                     //check if request is multiISIN 
-                    if (!string.IsNullOrWhiteSpace(ScripDetails) && !string.IsNullOrWhiteSpace(strReqId) && !string.IsNullOrWhiteSpace(MultiISINPath.ToString().Trim()))
+                    if (!string.IsNullOrWhiteSpace(ScripDetails) && !string.IsNullOrWhiteSpace(strReqId) && !string.IsNullOrWhiteSpace(MultiISINPath.Trim()))
                     {
-                        ErrorLog.WriteLog("EDISGatewayRequest.aspx", "EDIS MultiISIN start: ", MultiISINPath.ToString());
+                        ErrorLog.WriteLog("EDISGatewayRequest.aspx", "EDIS MultiISIN start: ", MultiISINPath);
                         nsdlMultiISINStatus = true;
                         strTransactiontype = "DMI";
                         strNSDLMultiISIN = "true";
@@ -419,7 +419,7 @@ public partial class EDISGatewayRequest : FT.BasePageUI
                         EDISMULTINSDLRequest orderDetails = new EDISMULTINSDLRequest();
 
                         var obj = JArray.Parse(ScripDetails);
-                        string strScripDetailsXML = (FT.GenericBL.GenericMethods.CreateScripDetailsXML(obj));
+                        string strScripDetailsXML = FT.GenericBL.GenericMethods.CreateScripDetailsXML(obj);
 
                         DataSet dsReq = null;
                         Microsoft.Practices.EnterpriseLibrary.Data.Database _database = Microsoft.Practices.EnterpriseLibrary.Data.DatabaseFactory.CreateDatabase(FT.GenericBL.GenericConfigManager.WEBADMIN_CONN_STRING, true);
@@ -656,11 +656,11 @@ public partial class EDISGatewayRequest : FT.BasePageUI
                         {
                             obj[i]["SettlmtNo"] = "";
                             string scripCycleDate = GetSettlementDate(strAMO, Convert.ToString(obj[i]["SettlmtCycle"]));
-                            obj[i]["SettlmtDate"] = (string.IsNullOrWhiteSpace(scripCycleDate.ToString()) ? DateTime.Now.ToString("MM/dd/yyyy") : Convert.ToDateTime(scripCycleDate).ToString("MM/dd/yyyy"));
+                            obj[i]["SettlmtDate"] = (string.IsNullOrWhiteSpace(scripCycleDate) ? DateTime.Now.ToString("MM/dd/yyyy") : Convert.ToDateTime(scripCycleDate).ToString("MM/dd/yyyy"));
                             ErrorLog.WriteLog("EDISGatewayResponse.aspx", "CDSL scripwise.SettlmtDate: ", obj[i]["ISIN"] + "," + obj[i]["SettlmtDate"].ToString());
                         }
                     }
-                    string strScripDetailsXML = (FT.GenericBL.GenericMethods.CreateScripDetailsXML(obj));
+                    string strScripDetailsXML = FT.GenericBL.GenericMethods.CreateScripDetailsXML(obj);
                     DataSet dsReq = null;
                     Microsoft.Practices.EnterpriseLibrary.Data.Database _database = Microsoft.Practices.EnterpriseLibrary.Data.DatabaseFactory.CreateDatabase(FT.GenericBL.GenericConfigManager.WEBADMIN_CONN_STRING, true);
                     dsReq = _database.ExecuteDataSet("stp_WAInsertAndUpdateEDISReq", strDepositoryCd, strDPId, strClientId.Substring(8), strISIN, "DIS", "New", strRequestor, strRequestorID, strManagerDPId, Convert.ToInt32(strQuantity),
@@ -760,7 +760,7 @@ public partial class EDISGatewayRequest : FT.BasePageUI
             divedis.Visible = false;
             strMessage = "Something went wrong. Kindly contact the Administrator";
             divMessage.Visible = true;
-            ErrorLog.WriteLog("EDISGatewayRequest.aspx", "EDIS Request Exception: ", ex.Message.ToString());
+            ErrorLog.WriteLog("EDISGatewayRequest.aspx", "EDIS Request Exception: ", ex.Message);
         }
     }
 
@@ -771,13 +771,13 @@ public partial class EDISGatewayRequest : FT.BasePageUI
 
     string GetTime()
     {
-        int dy = Convert.ToInt32(DateTime.Now.Day.ToString());
-        int mnth = Convert.ToInt32(DateTime.Now.Month.ToString());
-        int year = Convert.ToInt32(DateTime.Now.Year.ToString());
+        int dy = DateTime.Now.Day;
+        int mnth = DateTime.Now.Month;
+        int year = DateTime.Now.Year;
 
-        int hour = Convert.ToInt32(DateTime.Now.Hour.ToString());
-        int minute = Convert.ToInt32(DateTime.Now.Minute.ToString());
-        int second = Convert.ToInt32(DateTime.Now.Second.ToString());
+        int hour = DateTime.Now.Hour;
+        int minute = DateTime.Now.Minute;
+        int second = DateTime.Now.Second;
 
         DateTime dt = new DateTime(year, mnth, dy, hour, minute, second);
 
@@ -785,10 +785,7 @@ public partial class EDISGatewayRequest : FT.BasePageUI
 
         TimeSpan ts = dt - dtnew;
 
-        String str = Convert.ToString(ts.TotalSeconds);
-
-
-        return str;
+        return Convert.ToString(ts.TotalSeconds);
     }
 
     private void AddReqId(string strReqId, string strReqRefId, string strUserId, string strGroupId)
@@ -809,7 +806,7 @@ public partial class EDISGatewayRequest : FT.BasePageUI
         }
         catch (Exception ex)
         {
-            ErrorLog.WriteLog("EDISGatewayRequest.aspx", "AddReqId: ", ex.Message.ToString());
+            ErrorLog.WriteLog("EDISGatewayRequest.aspx", "AddReqId: ", ex.Message);
         }
 
     }
